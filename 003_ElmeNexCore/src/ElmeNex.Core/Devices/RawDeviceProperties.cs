@@ -39,6 +39,11 @@ public sealed record RawDeviceProperties
     /// </summary>
     public IReadOnlyList<string> Interfaces { get; init; }
 
+    /// <summary>
+    /// Portable device (WPD: phone, player, camera), announced through the portable device interface.
+    /// </summary>
+    public bool IsPortable { get; init; }
+
     public RawDeviceProperties(//Windows instanceId/deviceId. Always present
 		string InstanceId,
         //Windows parentInstanceId; can be empty
@@ -60,7 +65,8 @@ public sealed record RawDeviceProperties
         //Bus type (USB); can be empty.
         string BusType,
         bool HasMedia = true,
-        IReadOnlyList<string> Interfaces = null)
+        IReadOnlyList<string> Interfaces = null,
+        bool IsPortable = false)
     {
         this.InstanceId = InstanceId;
 		this.ParentInstanceId = ParentInstanceId;
@@ -74,5 +80,6 @@ public sealed record RawDeviceProperties
 		this.BusType = BusType;
 		this.HasMedia = HasMedia;
 		this.Interfaces = Interfaces;
+		this.IsPortable = IsPortable;
     }
 }

@@ -110,7 +110,7 @@ public sealed class PolicyStore
         Version: 0,
         UpdatedUtc: null,
         UpdatedBy: null,
-        Mode: EnforcementMode.Audit,
+        EnforcementMode: EnforcementMode.Audit,
         StrictMode: false,
         NotifyUser: true,
         Defaults: new Dictionary<DeviceClass, DeviceAction>
@@ -120,7 +120,7 @@ public sealed class PolicyStore
             [DeviceClass.Other] = DeviceAction.Allow,
         },
         Rules: Array.Empty<PolicyRule>(),
-        Log: new LogSettings(RetentionDays: 90),
+        Log: new LogSettings(RetentionDays: 90, SharePath: null),
         CheckUpdates: false);
 
     private static string ContentHash(string json) =>

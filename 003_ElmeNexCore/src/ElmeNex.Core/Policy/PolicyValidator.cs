@@ -65,7 +65,7 @@ internal static class PolicyValidator
             Version: dto.Version ?? 0,
             UpdatedUtc: dto.UpdatedUtc,
             UpdatedBy: dto.UpdatedBy,
-            Mode: string.Equals(dto.EnforcementMode, "enforce", StringComparison.OrdinalIgnoreCase)
+            EnforcementMode: string.Equals(dto.EnforcementMode, "enforce", StringComparison.OrdinalIgnoreCase)
                 ? EnforcementMode.Enforce
                 : EnforcementMode.Audit,
             StrictMode: dto.StrictMode ?? false,
@@ -74,7 +74,7 @@ internal static class PolicyValidator
             Rules: rules,
             Log: new LogSettings(dto.Log?.RetentionDays ?? 90, dto.Log?.SharePath),
             CheckUpdates: dto.CheckUpdates ?? true,
-            InstallWindow: installWindow);
+            InstallUpdates: installWindow);
 
         return new PolicyParseResult(policy, []);
     }
