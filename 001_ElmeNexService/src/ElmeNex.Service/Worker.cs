@@ -33,9 +33,9 @@ public sealed class Worker : BackgroundService
     private readonly InstanceIdStore _readOnlyDisks;
     private readonly StrictModeManager _strictMode;
     private readonly WorkerDependencies _deps;
-    private PolicyState _policyState = PolicyState.Unavailable;
+    private PolicyState _policyState = PolicyState.Fallback;
     private IReadOnlyList<string> _keptDisabled = Array.Empty<string>();
-    private PolicyState _lastReportedState = PolicyState.Available;
+    private PolicyState _lastReportedState = PolicyState.FromShare;
     private ProductVersion? _reportedUpdate;
     private volatile bool _installStarted;
     private ReleaseManifest? _pendingUpdate;
@@ -228,7 +228,7 @@ public sealed class Worker : BackgroundService
     {
         // Политика не прочитана и кэша нет: устанавливать ограничения на собственных
         // умолчаниях нельзя.
-        if (_policyState == PolicyState.Unavailable)
+        if (_policyState == PolicyState.Fallback)
         {
             return;
         }
@@ -349,7 +349,7 @@ public sealed class Worker : BackgroundService
     private bool StillBlocked(string instanceId, DeviceClass? deviceClass)
     {
         // Политика не прочитана: оставляем все отключения.
-        if (_policyState == PolicyState.Unavailable)
+        if (_policyState == PolicyState.Fallback)
         {
             return true;
         }
@@ -440,12 +440,12 @@ public sealed class Worker : BackgroundService
             return;
         }
 
-        if (result.State == PolicyState.Available && result.Changed)
+        if (result.State == PolicyState.FromShare && result.Changed)
         {
             Write("policy_reloaded", $"Версия {_policyStore.Current.Version}");
         }
 
-        if (result.State != PolicyState.Available && result.State != _lastReportedState)
+        if (result.State != PolicyState.FromShare && result.State != _lastReportedState)
         {
             Write("policy_unavailable", result.Error);
             _logger.LogWarning("Политика недоступна: {Error}", result.Error);
@@ -554,7 +554,7 @@ public sealed class Worker : BackgroundService
             return false;
         }
 
-        if (check.Outcome == UpdateOutcome.ReleaseCheckFailed)
+        if (check.Outcome == UpdateOutcome.Failed)
         {
             _logger.LogWarning("Проверка обновлений не удалась: {Error}", check.Error);
             return false;

@@ -128,7 +128,7 @@ public sealed class WmiDeviceReader : IDeviceReader
 			using ManagementObject volume = item;
 
 			volumes.Add(new VolumeInfo(
-				DeviceId: volume["DeviceID"] as string,
+				Letter: volume["DeviceID"] as string,
 				Label: volume["VolumeName"] as string,
 				FileSystem: volume["FileSystem"] as string,
 				VolumeSerial: volume["VolumeSerialNumber"] as string,

@@ -38,7 +38,7 @@ public sealed class WindowsEnforcer : IEnforcer
 		ILogger logger)
 		: this(
 			disks, disabledNodes, readOnlyDisks, logger,
-			VolumeLock.DismountVolumes,
+			VolumeDismounter.TryDismount,
 			DeviceNode.DisableByInstanceId,
 			DiskAttributes.TrySetReadOnly)
 	{

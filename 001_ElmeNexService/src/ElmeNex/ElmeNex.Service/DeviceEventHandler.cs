@@ -550,7 +550,7 @@ public sealed class DeviceEventHandler
             pid,
             names.Vendor,
             names.Product,
-            _disabledNodes?.TryReadClass(diskId) ?? DeviceClass.Storage,
+            _disabledNodes?.TryReadClass(diskId) ?? DeviceClass.Flash,
             Array.Empty<VolumeInfo>(),
             _wmi.ReadInterfaces(diskId));
 
@@ -560,7 +560,7 @@ public sealed class DeviceEventHandler
         }
 
         _blockedByUsb[usbId] = diskId;
-        _applied[diskId] = DeviceAction.Blocked;
+        _applied[diskId] = DeviceAction.Block;
         _journal.Enqueue(new JournalEvent
         {
             Ts = DateTimeOffset.Now,
@@ -571,7 +571,7 @@ public sealed class DeviceEventHandler
             PolicyVersion = _policyStore.Current.Version,
             Message = "носитель подключён, узел остаётся отключённым"
         });
-        Publish("attached", device, null, DeviceAction.Blocked, applied: true,
+        Publish("attached", device, null, DeviceAction.Block, applied: true,
             notify: _policyStore.Current.NotifyUser);
         return device;
     }
@@ -646,8 +646,8 @@ public sealed class DeviceEventHandler
     private static bool RequiresEnforcement(DeviceInfo device, Decision decision, PolicyDocument policy)
     {
         return policy.EnforcementMode == EnforcementMode.Enforce
-            && device.Class != DeviceClass.Card
-            && decision.Action != DeviceAction.None;
+            && device.Class != DeviceClass.Token
+            && decision.Action != DeviceAction.Allow;
     }
 
     public void RetryPending()
@@ -734,9 +734,9 @@ public sealed class DeviceEventHandler
         var decision = RuleEngine.Decide(device, policy);
         var wanted = RequiresEnforcement(device, decision, policy)
             ? decision.Action
-            : DeviceAction.None;
-        var current = _applied.TryGetValue(instanceId, out var a) ? a : DeviceAction.None;
-        if (current == DeviceAction.Blocked)
+            : DeviceAction.Allow;
+        var current = _applied.TryGetValue(instanceId, out var a) ? a : DeviceAction.Allow;
+        if (current == DeviceAction.Block)
         {
             return;
         }
@@ -746,7 +746,7 @@ public sealed class DeviceEventHandler
             return;
         }
 
-        if (wanted == DeviceAction.None)
+        if (wanted == DeviceAction.Allow)
         {
             LiftRestriction(instanceId, device, decision, policy, current);
             return;

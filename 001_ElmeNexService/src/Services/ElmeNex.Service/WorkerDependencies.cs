@@ -127,7 +127,7 @@ internal sealed class WorkerDependencies
                 return await new UpdateDownload(packages).ToFileAsync(release, PackageInstall.Prepare(release), null, ct);
             },
 
-            RunInstaller = (path, release, ct) => PackageInstall.RunAsync(path, release, elevated: true, ct)
+            RunInstaller = (path, release, ct) => PackageInstall.RunAsync(path, release, quiet: true, ct)
         };
     }
 }

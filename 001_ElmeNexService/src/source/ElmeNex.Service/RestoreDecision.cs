@@ -17,7 +17,7 @@ internal static class RestoreDecision
     /// fail-closed default evaluates every device as blocked and would wrongly restore all of them.
     /// </summary>
     public static bool ShouldRevisit(PolicyReloadResult result) =>
-        result.Changed && result.State != PolicyState.Invalid;
+        result.Changed && result.State != PolicyState.Fallback;
 
     /// <summary>
     /// Whether the current policy still blocks the device in Enforce mode (Audit never blocks).
@@ -44,8 +44,8 @@ internal static class RestoreDecision
             DeviceIdentity.HasTrustedSerial(instanceId),
             vidPid.Item1,
             vidPid.Item2,
-            FriendlyName: null,
-            Model: null,
+            Vendor: null,
+            Product: null,
             cls,
             Array.Empty<VolumeInfo>(),
             interfaces);

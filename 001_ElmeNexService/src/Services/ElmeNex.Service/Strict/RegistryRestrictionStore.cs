@@ -34,6 +34,9 @@ public interface IRestrictionStore
 
     /// <summary>Deletes only the managed values and list entries; a list subkey left empty goes.</summary>
     void Clear();
+
+    /// <summary>Names this store writes and <see cref="Clear"/> removes; anything else in the branch is foreign.</summary>
+    IReadOnlyCollection<string> ManagedValueNames { get; }
 }
 
 public sealed class RegistryRestrictionStore : IRestrictionStore
