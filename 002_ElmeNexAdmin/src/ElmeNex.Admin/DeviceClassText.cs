@@ -9,8 +9,8 @@ internal static class DeviceClassText
     public static string Of(DeviceClass value) =>
         value switch
         {
-            DeviceClass.RemovableDrive => "флешка",
-            DeviceClass.ExternalDrive => "внешний диск",
+            DeviceClass.Flash => "флешка",
+            DeviceClass.ExternalHdd => "внешний диск",
             DeviceClass.Token => "токен",
             DeviceClass.Unknown => "не определён",
             _ => "прочее",

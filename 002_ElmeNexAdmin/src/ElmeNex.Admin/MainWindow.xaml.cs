@@ -101,7 +101,7 @@ public partial class MainWindow : Window
             }
 
             var policy = result.Policy!;
-            var mode = policy.EnforcementMode == ElmeNex.Core.Models.EnforcementMode.FilterMode
+            var mode = policy.EnforcementMode == ElmeNex.Core.Models.EnforcementMode.Enforce
                 ? "применение решений"
                 : "наблюдение";
             return (policy.Version.ToString(), mode);

@@ -112,7 +112,7 @@ public partial class DevicesView : UserControl {
 
     [SuppressMessage("Style", "IDE0072:Add missing cases", Justification = "Фильтр по явно выбранному классу: «любой» – это сброс фильтра.")]
     private static DeviceClass? ParseClass(string tag) => tag switch {
-        "flash" => DeviceClass.MassStorage,
+        "flash" => DeviceClass.Flash,
         "external_hdd" => DeviceClass.ExternalHdd,
         "token" => DeviceClass.Token,
         "other" => DeviceClass.Other,

@@ -115,8 +115,8 @@ public partial class PolicyView : UserControl
             RetentionBox.Text = _loaded.Log.RetentionDays.ToString(CultureInfo.InvariantCulture);
             SharePathBox.Text = _loaded.Log.SharePath ?? string.Empty;
 
-            SelectTag(FlashBox, ActionNames.Of(_loaded.Defaults[DeviceClass.RemovableFlash]));
-            SelectTag(HddBox, ActionNames.Of(_loaded.Defaults[DeviceClass.RemovableHdd]));
+            SelectTag(FlashBox, ActionNames.Of(_loaded.Defaults[DeviceClass.Flash]));
+            SelectTag(HddBox, ActionNames.Of(_loaded.Defaults[DeviceClass.ExternalHdd]));
             SelectTag(OtherBox, ActionNames.Of(_loaded.Defaults[DeviceClass.Other]));
 
             _editedRules = _loaded.Rules.ToList();
@@ -328,8 +328,8 @@ public partial class PolicyView : UserControl
             StrictMode = StrictBox.IsChecked == true,
             Defaults = new Dictionary<DeviceClass, DeviceAction>
             {
-                [DeviceClass.RemovableFlash] = ParseAction(SelectedTag(FlashBox)),
-                [DeviceClass.RemovableHdd] = ParseAction(SelectedTag(HddBox)),
+                [DeviceClass.Flash] = ParseAction(SelectedTag(FlashBox)),
+                [DeviceClass.ExternalHdd] = ParseAction(SelectedTag(HddBox)),
                 [DeviceClass.Other] = ParseAction(SelectedTag(OtherBox)),
             },
             Rules = _editedRules.ToList(),

@@ -177,7 +177,7 @@ public partial class UpdateWindow : Window
                 "DrasaLio USB", MessageBoxButton.OK, MessageBoxImage.Information);
             StatusText.Text = "Запускаю установщик…";
 
-            if (PackageInstall.Start(result.Path!, release) is { } startError)
+            if (PackageInstall.Start(result.Path!, release, quiet: false) is { } startError)
             {
                 StatusText.Text = startError;
                 return;
