@@ -17,7 +17,7 @@ namespace ElmeNex.Service;
 /// Everything the worker needs, bound once. Production wiring lives in
 /// <see cref="Production"/>.
 /// </summary>
-internal sealed class WorkerDependencies
+internal sealed record WorkerDependencies
 {
     public required IRestrictionStore RestrictionStore { get; init; }
 
@@ -84,12 +84,7 @@ internal sealed class WorkerDependencies
     {
         var disks = new WmiDeviceReader();
 
-        // Built once, not per check: creating an HttpClient per sweep would
-        // fragment the connection pool.
-        var http = UpdateHttp.Create(UpdateHttp.CheckTimeout);
-        var checker = new UpdateChecker(http);
-
-        return new WorkerDependencies
+        return WithProductionUpdates(new WorkerDependencies
         {
             RestrictionStore = new RegistryRestrictionStore(Registry.LocalMachine, RegistryBackup.BranchSubKey),
             Backup = new RegistryBackup(),
@@ -101,7 +96,21 @@ internal sealed class WorkerDependencies
             ReadUsbInterfaces = DeviceNode.ReadUsbInterfaces,
             ClearReadOnly = DiskAttributes.TryClearReadOnly,
             Dismount = VolumeDismounter.TryDismount,
+        });
+    }
 
+    /// <summary>
+    /// The production update path: the update site, the download and a quiet Windows Installer run.
+    /// </summary>
+    internal static WorkerDependencies WithProductionUpdates(WorkerDependencies deps)
+    {
+        // Built once, not per check: creating an HttpClient per sweep would
+        // fragment the connection pool.
+        var http = UpdateHttp.Create(UpdateHttp.CheckTimeout);
+        var checker = new UpdateChecker(http);
+
+        return deps with
+        {
             CheckUpdates = ct =>
             {
                 var current = ProductVersion.OfRunningProgram();
