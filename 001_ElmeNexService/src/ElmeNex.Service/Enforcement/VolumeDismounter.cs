@@ -45,14 +45,7 @@ public static class VolumeDismounter
     {
         try
         {
-            using var handle = NativeMethods.CreateFileW(
-                @"\\.\" + letter,
-                NativeMethods.GenericRead | NativeMethods.GenericWrite,
-                NativeMethods.FileShareRead | NativeMethods.FileShareWrite,
-                IntPtr.Zero,
-                NativeMethods.OpenExisting,
-                0,
-                IntPtr.Zero);
+            using var handle = NativeMethods.OpenDevice(@"\\.\" + letter);
 
             if (handle.IsInvalid)
             {

@@ -19,14 +19,7 @@ internal static class DiskAttributes
     {
         try
         {
-            using var handle = NativeMethods.CreateFileW(
-                path,
-                NativeMethods.GenericRead | NativeMethods.GenericWrite,
-                NativeMethods.FileShareRead | NativeMethods.FileShareWrite,
-                IntPtr.Zero,
-                NativeMethods.OpenExisting,
-                0,
-                IntPtr.Zero);
+            using var handle = NativeMethods.OpenDevice(path);
             if (handle.IsInvalid)
             {
                 var code = Marshal.GetLastWin32Error();
