@@ -54,7 +54,7 @@ public sealed class SimulatedBus : IDeviceReader, IDeviceWatcher
         Scan(raise: false);
     }
 
-    /// <summary>Disk nodes disabled, kept across replugs and restarts as Windows keeps them.</summary>
+    /// <summary>Nodes disabled, kept across replugs and restarts as Windows keeps them.</summary>
     public string DisabledPath => Path.Combine(_state, "disabled-nodes.txt");
 
     /// <summary>Physical drives marked read-only, by disk instance id.</summary>
@@ -128,12 +128,22 @@ public sealed class SimulatedBus : IDeviceReader, IDeviceWatcher
     private IEnumerable<DeviceArrivalEventArgs> Interfaces(BusDevice device)
     {
         yield return new(string.Empty, device.UsbInstanceId, DeviceInterfaceWatcher.UsbDeviceInterface);
-        if (device.Kind == "smartcard")
-            yield return new(string.Empty, device.UsbInstanceId, DeviceInterfaceWatcher.SmartCardReaderInterface);
-        else if (device.Kind == "portable")
-            yield return new(string.Empty, device.UsbInstanceId, DeviceInterfaceWatcher.PortableDeviceInterface);
-        else if (device.DiskInstanceId is { } disk && !IsNodeDisabled(disk))
-            yield return new(string.Empty, disk, DeviceInterfaceWatcher.DiskInterface);
+        if (Function(device) is { } function)
+            yield return function;
+    }
+
+    /// <summary>The interface of the device's function, while neither its node nor its USB node is disabled.</summary>
+    private DeviceArrivalEventArgs? Function(BusDevice device)
+    {
+        var (node, interfaceClass) = device.Kind switch
+        {
+            "smartcard" => (device.UsbInstanceId, DeviceInterfaceWatcher.SmartCardReaderInterface),
+            "portable" => (device.UsbInstanceId, DeviceInterfaceWatcher.PortableDeviceInterface),
+            _ => (device.DiskInstanceId, DeviceInterfaceWatcher.DiskInterface),
+        };
+        return node is null || IsNodeDisabled(node) || IsNodeDisabled(device.UsbInstanceId)
+            ? null
+            : new(string.Empty, node, interfaceClass);
     }
 
     private void Raise(bool arrival, DeviceArrivalEventArgs args)
@@ -220,24 +230,22 @@ public sealed class SimulatedBus : IDeviceReader, IDeviceWatcher
 
     public IReadOnlyList<string> ReadAttachedDiskIds() => ReadNodesWithInterface(DeviceInterfaceWatcher.DiskInterface);
 
-    /// <summary>As CM_Disable_DevNode: the disk's interface goes (a removal is raised).</summary>
-    internal NodeResult DisableNode(string instanceId)
-    {
-        if (Disk(instanceId) is null)
-            return Find(instanceId) is null ? NodeResult.NoDevice : NodeResult.Ok;
-        Update(DisabledPath, instanceId, add: true);
-        Raise(false, new(string.Empty, instanceId, DeviceInterfaceWatcher.DiskInterface));
-        return NodeResult.Ok;
-    }
+    /// <summary>As CM_Disable_DevNode: the node stays disabled and its function's interface goes (a removal is raised).</summary>
+    internal NodeResult DisableNode(string instanceId) =>
+        Find(instanceId) is null ? NodeResult.NoDevice : SetDisabled(instanceId, disabled: true);
 
-    /// <summary>As CM_Enable_DevNode: a plugged disk's interface comes back (an arrival is raised).</summary>
-    internal NodeResult EnableNode(string instanceId)
+    /// <summary>As CM_Enable_DevNode: a plugged device's function interface comes back (an arrival is raised).</summary>
+    internal NodeResult EnableNode(string instanceId) =>
+        !IsNodeDisabled(instanceId) && Find(instanceId) is null ? NodeResult.NoDevice : SetDisabled(instanceId, disabled: false);
+
+    private NodeResult SetDisabled(string instanceId, bool disabled)
     {
-        if (!IsNodeDisabled(instanceId))
-            return Find(instanceId) is null ? NodeResult.NoDevice : NodeResult.Ok;
-        Update(DisabledPath, instanceId, add: false);
-        if (Disk(instanceId) is not null)
-            Raise(true, new(string.Empty, instanceId, DeviceInterfaceWatcher.DiskInterface));
+        var device = Find(instanceId);
+        var before = device is null ? null : Function(device);
+        Update(DisabledPath, instanceId, add: disabled);
+        var after = device is null ? null : Function(device);
+        if (before is null != after is null)
+            Raise(!disabled, before ?? after!);
         return NodeResult.Ok;
     }
 
@@ -245,12 +253,18 @@ public sealed class SimulatedBus : IDeviceReader, IDeviceWatcher
 
     internal EnforcementOutcome ClearReadOnly(string physicalDrivePath) => Mark(physicalDrivePath, add: false);
 
+    /// <summary>As FSCTL_LOCK_VOLUME and FSCTL_DISMOUNT_VOLUME: only the volumes of a plugged, enabled disk with
+    /// media are there to dismount; opening any other letter fails (code 2, as ERROR_FILE_NOT_FOUND).</summary>
     internal DismountReport Dismount(IReadOnlyList<VolumeInfo> volumes)
     {
         var letters = volumes.Select(v => v.Letter).Where(l => !string.IsNullOrWhiteSpace(l)).ToList();
-        if (letters.Count > 0)
-            File.AppendAllText(DismountLogPath, $"{DateTimeOffset.Now:O} {string.Join(" ", letters)}\n");
-        return new DismountReport(letters.Count, letters.Count, null);
+        var mounted = ReadAttachedDiskIds().SelectMany(ReadVolumes).Select(v => v.Letter)
+            .ToHashSet(StringComparer.OrdinalIgnoreCase);
+        var done = letters.Where(mounted.Contains).ToList();
+        if (done.Count > 0)
+            File.AppendAllText(DismountLogPath, $"{DateTimeOffset.Now:O} {string.Join(" ", done)}\n");
+        var missing = letters.FirstOrDefault(l => !mounted.Contains(l));
+        return new DismountReport(letters.Count, done.Count, missing is null ? null : $"{missing} не удалось открыть том (код 2)");
     }
 
     private EnforcementOutcome Mark(string physicalDrivePath, bool add)

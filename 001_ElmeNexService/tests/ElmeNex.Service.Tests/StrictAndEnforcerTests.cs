@@ -130,4 +130,18 @@ public class AgentChannelServerTests
         var line = await reader.ReadLineAsync().WaitAsync(TimeSpan.FromSeconds(5));
         Assert.Equal(live, AgentMessage.Parse(line!));
     }
+
+    [Fact]
+    public async Task PipeThatCannotBeCreatedDoesNotFailTheStop()
+    {
+        var name = "elmenex-test-" + Guid.NewGuid().ToString("N");
+        // Here the pipe is a socket file in the temp folder: a directory in its place fails its creation.
+        var socket = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "CoreFxPipe_" + name));
+        var server = new AgentChannelServer(NullLogger.Instance, () => [], name);
+        server.Start();
+        await Task.Delay(300);
+
+        await server.DisposeAsync();
+        socket.Delete();
+    }
 }

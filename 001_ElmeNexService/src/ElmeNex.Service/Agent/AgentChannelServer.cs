@@ -58,15 +58,17 @@ public sealed class AgentChannelServer : IAgentChannel, IAsyncDisposable
     {
         while (!_stop.IsCancellationRequested)
         {
-            var pipe = new NamedPipeServerStream(_pipeName, PipeDirection.Out,
-                NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+            NamedPipeServerStream? pipe = null;
             try
             {
+                pipe = new NamedPipeServerStream(_pipeName, PipeDirection.Out,
+                    NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
                 await pipe.WaitForConnectionAsync(_stop.Token).ConfigureAwait(false);
             }
             catch (Exception ex)
             {
-                await pipe.DisposeAsync().ConfigureAwait(false);
+                if (pipe is not null)
+                    await pipe.DisposeAsync().ConfigureAwait(false);
                 if (_stop.IsCancellationRequested)
                     return;
                 _logger.LogError(ex, "Ошибка ожидания агента на канале {Pipe}", _pipeName);

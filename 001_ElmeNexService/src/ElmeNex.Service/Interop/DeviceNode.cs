@@ -111,7 +111,7 @@ internal static class DeviceNode
     {
         if (!TryLocate(instanceId, out var node))
             return NodeResult.NoDevice;
-        var result = CM_Disable_DevNode(node, CmDisableUiNotOk);
+        var result = CM_Disable_DevNode(node, CmDisableUiNotOk | CmDisablePersist);
         return result switch
         {
             CrSuccess => NodeResult.Ok,
