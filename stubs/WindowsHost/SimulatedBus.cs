@@ -173,8 +173,7 @@ public sealed class SimulatedBus : IDeviceReader, IDeviceWatcher
 
     private BusDevice? Disk(string diskId) =>
         Find(diskId) is { Kind: "disk" } device
-        && string.Equals(device.DiskInstanceId, diskId, StringComparison.OrdinalIgnoreCase)
-        && !IsNodeDisabled(diskId)
+        && string.Equals(Function(device)?.InstanceId, diskId, StringComparison.OrdinalIgnoreCase)
             ? device
             : null;
 
