@@ -101,6 +101,19 @@ public sealed class DeviceEventHandlerTests : IAsyncDisposable
         Assert.Empty(_handler.Snapshot());
     }
 
+    [Fact]
+    public async Task PortableDevice_IsDecidedByModelRuleWithItsInterfaces()
+    {
+        Policy(1, "enforce", "allow", """{ "id": "phone", "match": { "vid": "18D1", "pid": "4EE1", "interfaces": ["06:01:01"] }, "action": "block" }""");
+        const string phone = @"USB\VID_18D1&PID_4EE1\0A1B";
+        _reader.Interfaces[phone] = ["06:01:01"];
+
+        await _handler.HandleArrival(new DeviceArrivalEventArgs(string.Empty, phone, DeviceInterfaceWatcher.PortableDeviceInterface));
+
+        Assert.Equal(["block 0A1B"], _enforcer.Calls);
+        Assert.Equal("phone", Assert.Single(await Journal()).Decision!.RuleId);
+    }
+
     public async ValueTask DisposeAsync()
     {
         await _journal.DisposeAsync();

@@ -19,6 +19,7 @@ public sealed class TempDir : IDisposable
 internal sealed class FakeReader : IDeviceReader
 {
     public Dictionary<string, RawDeviceProperties> Disks { get; } = new(StringComparer.OrdinalIgnoreCase);
+    public Dictionary<string, IReadOnlyList<string>> Interfaces { get; } = new(StringComparer.OrdinalIgnoreCase);
 
     public RawDeviceProperties Plug(string serial, bool removable = true)
     {
@@ -35,7 +36,7 @@ internal sealed class FakeReader : IDeviceReader
     public string? TryFindStorageChildId(string usbInstanceId) => null;
     public bool IsNodeDisabled(string instanceId) => false;
     public string? TryFindUsbAncestorId(string instanceId) => Disks.GetValueOrDefault(instanceId)?.ParentInstanceId;
-    public IReadOnlyList<string> ReadInterfaces(string instanceId) => [];
+    public IReadOnlyList<string> ReadInterfaces(string instanceId) => Interfaces.GetValueOrDefault(instanceId) ?? [];
     public bool HasDeviceInterface(string instanceId, Guid interfaceClass) => false;
     public IReadOnlyList<string> ReadNodesWithInterface(Guid interfaceClass) => [];
     public IReadOnlyList<string> ReadAttachedDiskIds() => Disks.Keys.ToList();

@@ -409,7 +409,7 @@ public sealed class DeviceEventHandler
         var (vid, pid) = DeviceIdentity.ParseUsbVidPid(args.InstanceId);
         var names = ReadNames(args.InstanceId);
         var raw = new RawDeviceProperties(args.InstanceId, null, vid, pid, names.Vendor, names.Product,
-            null, false, false, null, IsPortable: true);
+            null, false, false, null, Interfaces: _wmi.ReadInterfaces(args.InstanceId), IsPortable: true);
         var info = DeviceInfoBuilder.Build(raw, Array.Empty<VolumeInfo>());
         RegisterArrival(info);
         return info;
