@@ -393,6 +393,12 @@ public sealed class Worker : BackgroundService
             var path = disks.TryReadPhysicalDrivePath(entry);
             if (string.IsNullOrWhiteSpace(path))
             {
+                // Узел диска отключён службой: метка на диске осталась, запись ждёт его включения.
+                if (_disabledNodes.ReadAll().Contains(entry, StringComparer.OrdinalIgnoreCase))
+                {
+                    continue;
+                }
+
                 // Физического диска по этой записи нет: запись удаляется.
                 _readOnlyDisks.Remove(entry);
                 restored++;
