@@ -19,7 +19,7 @@ public sealed class AdminOptions
     /// <summary>Разрешена ли автоматическая проверка новых выпусков.</summary>
     public bool CheckUpdates { get; set; } = true;
 
-    /// <summary>Папка журнала: <c>%ProgramData%\LaPorta USB\logs</c>.</summary>
+    /// <summary>Папка журнала: <c>%ProgramData%\DrasaLio USB\logs</c>.</summary>
     public string LogDirectory { get; set; } = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "DrasaLio USB", "logs");
 
