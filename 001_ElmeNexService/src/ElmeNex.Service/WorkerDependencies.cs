@@ -50,13 +50,13 @@ internal sealed record WorkerDependencies
     public TimeSpan Tick { get; init; } = TimeSpan.FromSeconds(30);
 
     /// <summary>
-    /// How long after a failed install <see cref="UpdateCoordinator"/> may
+    /// How long after a failed install <see cref="Worker"/> may
     /// launch again.
     /// </summary>
     [SuppressMessage(
         "Maintainability",
         "CA1508",
-        Justification = "An initialiser, not a guard: it sets the default, so the coordinator never sees null or zero here")]
+        Justification = "An initialiser, not a guard: it sets the default, so the worker never sees null or zero here")]
     public TimeSpan InstallRetryDelay { get; init; } = TimeSpan.FromHours(1);
 
     /// <summary>The newest published release; never throws, a failure is a result.</summary>
@@ -71,7 +71,7 @@ internal sealed record WorkerDependencies
         static (release, _) => Task.FromResult(new DownloadResult(PackageInstall.PathFor(release), null));
 
     /// <summary>
-    /// Runs the downloaded installer; the result is a path, or null.
+    /// Runs the downloaded installer; the result is the failure text, or null.
     /// </summary>
     public Func<string, ReleaseManifest, CancellationToken, Task<string?>> RunInstaller { get; init; } =
         static (_, _, _) => Task.FromResult<string?>(null);

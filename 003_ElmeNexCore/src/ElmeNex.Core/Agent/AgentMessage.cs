@@ -22,7 +22,7 @@ public static class AgentMessageKind
 /// <summary>
 /// Agent message: what event occurred and what action was taken regarding the device.
 ///
-/// All fields are plain text or simple values: using the service in JSON Lines format (2.3), where every field is one line, and the agent translates the text into <c>Localization.Strings</c> before displaying it — the service does not generate interface strings (4.3).
+/// All fields are plain text or simple values: using the service in JSON Lines format, where every field is one line, and the agent translates the text into <c>Localization.Strings</c> before displaying it — the service does not generate interface strings.
 /// </summary>
 public sealed record AgentMessage
 {

@@ -1,6 +1,6 @@
 namespace ElmeNex.Core.Logs;
 
-// Отгрузка файлов журнала в сетевой каталог — копирование. ИЗ PLANSTAGE7.md.
+// Отгрузка файлов журнала в сетевой каталог — копирование.
 public sealed record ShipResult(bool Attempted, int Copied, string? Error);
 
 public sealed class LogShipper

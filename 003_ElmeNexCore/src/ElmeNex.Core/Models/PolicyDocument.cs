@@ -2,7 +2,7 @@ using ElmeNex.Core.Updates;
 
 namespace ElmeNex.Core.Models;
 
-// Документ политики, передаётся целиком (JSON в реестре/файле). ИЗ IDENTITY.md.
+// Документ политики, передаётся целиком (JSON в реестре/файле).
 public sealed record PolicyDocument(
     int Version,
     DateTimeOffset? UpdatedUtc,

@@ -2,7 +2,7 @@ using System;
 
 namespace ElmeNex.Core.Models;
 
-/// <summary>One row of the server policy, ordered more-specific-first (see RuleResolver).</summary>
+/// <summary>One row of the server policy, ordered more-specific-first (see RuleEngine).</summary>
 public sealed record PolicyRule(
     string Id,                 // UUID
     RuleMatch Match,

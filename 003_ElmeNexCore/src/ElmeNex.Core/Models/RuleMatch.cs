@@ -7,7 +7,7 @@ namespace ElmeNex.Core.Models;
 /// A rule's identifying part. Serial is null for a (VID/PID) rule (<see cref="InterfacesMatch"/>
 /// = Equals: plain hardware, no secret on a shared device; Contains: a JumpDrive-able part of a
 /// combo device, eSATA port enclosures).
-/// Equality otherwise by value (records). Matching = "a policy rule match" (readme) — relative to
+/// Equality otherwise by value (records). Matching = "a policy rule match" — relative to
 /// a policy configuration, never to a device.
 /// </summary>
 public sealed record RuleMatch(string? Serial, string? Vid, string? Pid, IReadOnlyList<string>? Interfaces = null,

@@ -3,7 +3,6 @@ namespace ElmeNex.Core.Policy;
 /// <summary>
 /// The result of attempting to change the policy on the share. `Conflict` means that the share already contains a policy
 /// newer than the one the editor was working on: the save is rejected rather than overwriting it.
-/// (SPEC § 7.6).
 /// </summary>
 /// <param name="Saved">Whether the new version has been written.</param>
 /// <param name="CurrentVersion">Active version on the share (after saving or on conflict).</param>

@@ -5,14 +5,14 @@ using ElmeNex.Core.Models;
 namespace ElmeNex.Core.Policy;
 
 /// <summary>
-/// Owes: holding the current policy, reloading it from its sources, and falling back
+/// Owns: holding the current policy, reloading it from its sources, and falling back
 /// across three sources - the share, then the verified local copy, then built-in defaults.
 /// Does NOT own: what the applied state means for devices (the service orchestrator responds
 /// to `Current` changing).
 /// </summary>
 public sealed class PolicyStore
 {
-    /// <summary>The share path the installer writes when <c>POLICYPATH</c> is not supplied (SPEC §7.3).</summary>
+    /// <summary>The share path the installer writes when <c>POLICYPATH</c> is not supplied.</summary>
     public const string PlaceholderPath = @"\\server\elmenex$\policy.json";
 
     private readonly string _sharePath;
