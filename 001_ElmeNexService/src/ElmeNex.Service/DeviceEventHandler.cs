@@ -274,13 +274,13 @@ public sealed class DeviceEventHandler
             _journal.Enqueue(new JournalEvent
             {
                 Ts = DateTimeOffset.Now,
-                Event = "detach",
+                Event = JournalEventKind.Detach,
                 Computer = _computerName,
                 User = CurrentUser(),
                 Device = device,
                 PolicyVersion = _policyStore.Current.Version
             });
-            Publish("detached", device, null, null, applied: false, notify: false);
+            Publish(AgentMessageKind.Detached, device, null, null, applied: false, notify: false);
         }
         catch (Exception ex)
         {
@@ -564,14 +564,14 @@ public sealed class DeviceEventHandler
         _journal.Enqueue(new JournalEvent
         {
             Ts = DateTimeOffset.Now,
-            Event = "attach_blocked",
+            Event = JournalEventKind.AttachBlocked,
             Computer = _computerName,
             User = CurrentUser(),
             Device = device,
             PolicyVersion = _policyStore.Current.Version,
             Message = "носитель подключён, узел остаётся отключённым"
         });
-        Publish("attached", device, null, DeviceAction.Block, applied: true,
+        Publish(AgentMessageKind.Attached, device, null, DeviceAction.Block, applied: true,
             notify: _policyStore.Current.NotifyUser);
         return device;
     }
@@ -829,7 +829,7 @@ public sealed class DeviceEventHandler
         _journal.Enqueue(new JournalEvent
         {
             Ts = DateTimeOffset.Now,
-            Event = "enforced",
+            Event = JournalEventKind.Enforced,
             Computer = _computerName,
             User = CurrentUser(),
             Device = device,
@@ -838,7 +838,7 @@ public sealed class DeviceEventHandler
             Applied = true,
             PolicyVersion = policy.Version
         });
-        Publish("attached", device, VolumeLetters(device), decision.Action, applied: true, notify: policy.NotifyUser);
+        Publish(AgentMessageKind.Attached, device, VolumeLetters(device), decision.Action, applied: true, notify: policy.NotifyUser);
     }
 
     private void WriteRestrictionLifted(DeviceInfo device, Decision decision, PolicyDocument policy)
@@ -846,7 +846,7 @@ public sealed class DeviceEventHandler
         _journal.Enqueue(new JournalEvent
         {
             Ts = DateTimeOffset.Now,
-            Event = "restriction_lifted",
+            Event = JournalEventKind.RestrictionLifted,
             Computer = _computerName,
             User = CurrentUser(),
             Device = device,
@@ -856,7 +856,7 @@ public sealed class DeviceEventHandler
             PolicyVersion = policy.Version,
             Message = "новая политика носитель больше не ограничивает"
         });
-        Publish("attached", device, VolumeLetters(device), decision.Action, applied: false, notify: policy.NotifyUser);
+        Publish(AgentMessageKind.Attached, device, VolumeLetters(device), decision.Action, applied: false, notify: policy.NotifyUser);
     }
 
     private void WriteApplyFailed(
@@ -871,7 +871,7 @@ public sealed class DeviceEventHandler
         _journal.Enqueue(new JournalEvent
         {
             Ts = DateTimeOffset.Now,
-            Event = "apply_failed",
+            Event = JournalEventKind.ApplyFailed,
             Computer = _computerName,
             User = CurrentUser(),
             Device = device,
@@ -880,7 +880,7 @@ public sealed class DeviceEventHandler
             PolicyVersion = policy.Version,
             Message = detail
         });
-        Publish("apply_failed", device, detail, decision.Action, applied: false, notify: true);
+        Publish(AgentMessageKind.ApplyFailed, device, detail, decision.Action, applied: false, notify: true);
     }
 
     private static string Title(DeviceInfo device)
@@ -923,7 +923,7 @@ public sealed class DeviceEventHandler
                 action is null ? null : ActionNames.Of(action.Value),
                 applied,
                 notify);
-            if (kind == "detached")
+            if (kind == AgentMessageKind.Detached)
             {
                 _lastMessages.TryRemove(device.InstanceId, out _);
             }
@@ -945,7 +945,7 @@ public sealed class DeviceEventHandler
         _journal.Enqueue(new JournalEvent
         {
             Ts = DateTimeOffset.Now,
-            Event = "attach",
+            Event = JournalEventKind.Attach,
             Computer = _computerName,
             User = CurrentUser(),
             Device = device,
@@ -955,7 +955,7 @@ public sealed class DeviceEventHandler
             EnforcementFailed = enforcementFailed ? true : null,
             PolicyVersion = policy.Version
         });
-        Publish("attached", device, VolumeLetters(device), decision.Action,
+        Publish(AgentMessageKind.Attached, device, VolumeLetters(device), decision.Action,
             applied: applied, notify: policy.NotifyUser);
     }
 

@@ -101,7 +101,7 @@ public sealed class Worker : BackgroundService
     {
         ReloadPolicy(revisitDisabledNodes: false);
         RestoreDisabledNodes("старт службы", honorPolicy: true);
-        Write("service_started", $"Версия политики: {_policyStore.Current.Version}");
+        Write(JournalEventKind.ServiceStarted, $"Версия политики: {_policyStore.Current.Version}");
         SyncStrictMode();
 
         var nextPolicyPoll = DateTimeOffset.Now.AddMinutes(_options.PolicyPollMinutes);
@@ -180,7 +180,7 @@ public sealed class Worker : BackgroundService
         }
         finally
         {
-            Write("service_stopping");
+            Write(JournalEventKind.ServiceStopping);
             await _journal.FlushAsync();
             _watcher?.Dispose();
             _media?.Dispose();
@@ -243,7 +243,7 @@ public sealed class Worker : BackgroundService
             var outcome = _strictMode.Sync(_policyStore.Current, summary);
             if (outcome.IsNewConflict)
             {
-                Write("strict_mode_conflict",
+                Write(JournalEventKind.StrictModeConflict,
                     "Чужие значения в ветке ограничений: " + string.Join(", ", outcome.Conflicts));
             }
         }
@@ -448,12 +448,12 @@ public sealed class Worker : BackgroundService
 
         if (result.State == PolicyState.FromShare && result.Changed)
         {
-            Write("policy_reloaded", $"Версия {_policyStore.Current.Version}");
+            Write(JournalEventKind.PolicyReloaded, $"Версия {_policyStore.Current.Version}");
         }
 
         if (result.State != PolicyState.FromShare && result.State != _lastReportedState)
         {
-            Write("policy_unavailable", result.Error);
+            Write(JournalEventKind.PolicyUnavailable, result.Error);
             _logger.LogWarning("Политика недоступна: {Error}", result.Error);
         }
         _lastReportedState = result.State;
@@ -570,7 +570,7 @@ public sealed class Worker : BackgroundService
         {
             if (_reportedUpdate != release.Version)
             {
-                Write("update_available",
+                Write(JournalEventKind.UpdateAvailable,
                     $"На сайте выпуск {release.Version}, установлена более старая версия. "
                     + (_policyStore.Current.InstallUpdates is { } window
                         ? $"Политика разрешает ставить обновления в {window}."
@@ -633,7 +633,7 @@ public sealed class Worker : BackgroundService
             }
 
             ct.ThrowIfCancellationRequested();
-            Write("update_installing",
+            Write(JournalEventKind.UpdateInstalling,
                 $"Ставится версия {release.Version}: политика разрешает установку в {window}. "
                 + "Запреты сняты до конца установки.");
 
@@ -681,7 +681,7 @@ public sealed class Worker : BackgroundService
         // Пауза вместо повтора на следующем же тике: иначе получалась бы горячая петля закачки.
         _installRetryAt = DateTimeOffset.Now + _deps.InstallRetryDelay;
         _logger.LogWarning("Не удалось поставить обновление: {Error}", error);
-        Write("update_install_failed", error);
+        Write(JournalEventKind.UpdateInstallFailed, error);
         _installStarted = false;
     }
 

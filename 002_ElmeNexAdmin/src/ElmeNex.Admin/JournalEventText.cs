@@ -1,3 +1,5 @@
+using ElmeNex.Core.Journal;
+
 namespace ElmeNex.Admin;
 
 /// <summary>Русское название события журнала, видимого администратору.</summary>
@@ -7,20 +9,20 @@ internal static class JournalEventText
     public static string Of(string kind) =>
         kind switch
         {
-            "attach" => "подключён",
-            "detach" => "отключён",
-            "apply_failed" => "не применено",
-            "enforced" => "применено позже",
-            "attach_blocked" => "узел уже отключён",
-            "restriction_lifted" => "ограничение снято",
-            "policy_reloaded" => "политика перечитана",
-            "policy_unavailable" => "политика недоступна",
-            "strict_mode_conflict" => "строгий режим не включён",
-            "update_available" => "вышел новый выпуск",
-            "update_installing" => "ставится обновление",
-            "update_install_failed" => "обновление не поставилось",
-            "service_started" => "служба запущена",
-            "service_stopping" => "служба останавливается",
+            JournalEventKind.Attach => "подключён",
+            JournalEventKind.Detach => "отключён",
+            JournalEventKind.ApplyFailed => "не применено",
+            JournalEventKind.Enforced => "применено позже",
+            JournalEventKind.AttachBlocked => "узел уже отключён",
+            JournalEventKind.RestrictionLifted => "ограничение снято",
+            JournalEventKind.PolicyReloaded => "политика перечитана",
+            JournalEventKind.PolicyUnavailable => "политика недоступна",
+            JournalEventKind.StrictModeConflict => "строгий режим не включён",
+            JournalEventKind.UpdateAvailable => "вышел новый выпуск",
+            JournalEventKind.UpdateInstalling => "ставится обновление",
+            JournalEventKind.UpdateInstallFailed => "обновление не поставилось",
+            JournalEventKind.ServiceStarted => "служба запущена",
+            JournalEventKind.ServiceStopping => "служба останавливается",
             _ => kind,
         };
 }

@@ -169,7 +169,7 @@ public partial class PolicyView : UserControl
                 .ConfigureAwait(true);
 
             var choices = devices
-                .Where(e => e.Event == "attach" && e.Device is not null)
+                .Where(e => e.Event == JournalEventKind.Attach && e.Device is not null)
                 .OrderByDescending(e => e.Ts)
                 .Select(e => e.Device!)
                 .DistinctBy(d => d.InstanceId, StringComparer.OrdinalIgnoreCase)

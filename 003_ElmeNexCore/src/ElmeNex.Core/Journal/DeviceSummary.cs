@@ -28,17 +28,18 @@ public static class DeviceSummary
         var rows = new List<DeviceSummaryRow>();
         foreach (var group in events
             .Where(e => e.Device is not null)
-            .Where(e => e.Event is "attach" or "detach" or "enforced" or "restriction_lifted")
+            .Where(e => e.Event is JournalEventKind.Attach or JournalEventKind.Detach
+                or JournalEventKind.Enforced or JournalEventKind.RestrictionLifted)
             .OrderBy(e => e.Ts)
             .GroupBy(KeyOf, StringComparer.OrdinalIgnoreCase))
         {
             var items = group.ToList();
-            var attaches = items.Where(e => e.Event == "attach").ToList();
+            var attaches = items.Where(e => e.Event == JournalEventKind.Attach).ToList();
             if (attaches.Count == 0) continue;
             var last = attaches[^1];
             var device = last.Device!;
-            var lastAttach = items.Last(e => e.Event != "detach");
-            var connected = items.Where(e => e.Event is "attach" or "detach").ToList();
+            var lastAttach = items.Last(e => e.Event != JournalEventKind.Detach);
+            var connected = items.Where(e => e.Event is JournalEventKind.Attach or JournalEventKind.Detach).ToList();
             rows.Add(new DeviceSummaryRow(
                 Key: group.Key,
                 device.InstanceId,
@@ -53,7 +54,7 @@ public static class DeviceSummary
                 FirstSeen: attaches[0].Ts,
                 LastSeen: connected[^1].Ts,
                 AttachCount: attaches.Count,
-                Connected: connected[^1].Event == "attach",
+                Connected: connected[^1].Event == JournalEventKind.Attach,
                 LastDecision: lastAttach.Decision?.Action,
                 device.Interfaces,
                 LastApplied: lastAttach.Applied == true));
