@@ -26,7 +26,7 @@ if (InstallSettings.TryReadUpdateCheck() is bool checkUpdates)
     });
 }
 
-builder.Services.Configure<ServiceOptions>(builder.Configuration.GetSection("ElmeNex"));
+builder.Services.Configure<ServiceOptions>(builder.Configuration.GetSection(ServiceOptions.SectionName));
 
 builder.Services.AddWindowsService(options =>
 {

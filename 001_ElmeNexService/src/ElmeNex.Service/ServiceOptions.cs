@@ -1,3 +1,6 @@
+using ElmeNex.Core.Models;
+using ElmeNex.Core.Policy;
+
 namespace ElmeNex.Service;
 
 /// <summary>Options for the ElmeNex LocalSystem service (bound from configuration + install settings).</summary>
@@ -7,10 +10,10 @@ public sealed class ServiceOptions
 
     /// <summary>Machine-wide data directory (LocalSystem profile): logs, policy cache, state.</summary>
     public string DataDirectory { get; set; } =
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "DrasaLio USB");
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), ProductInfo.FolderName);
 
     /// <summary>UNC path to the policy.json the installer pointed this machine at.</summary>
-    public string PolicyPath { get; set; } = @"\\server\elmenex$\policy.json";
+    public string PolicyPath { get; set; } = PolicyStore.PlaceholderPath;
 
     /// <summary>How often to reload the policy (minutes).</summary>
     public int PolicyPollMinutes { get; set; } = 5;

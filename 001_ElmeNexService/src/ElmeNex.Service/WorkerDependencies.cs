@@ -3,6 +3,7 @@ using System.Diagnostics.CodeAnalysis;
 using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
+using ElmeNex.Core.Agent;
 using ElmeNex.Core.Updates;
 using ElmeNex.Service.Devices;
 using ElmeNex.Service.Enforcement;
@@ -44,7 +45,7 @@ internal sealed record WorkerDependencies
         "Design",
         "CA1056:URI-like properties should not be strings",
         Justification = "A pipe name, not an address; holding it as a string reads better than a URI.")]
-    public string PipeName { get; init; } = "ElmeNex.Notifications";
+    public string PipeName { get; init; } = AgentChannelContract.PipeName;
 
     /// <summary>Sweep cadence.</summary>
     public TimeSpan Tick { get; init; } = TimeSpan.FromSeconds(30);

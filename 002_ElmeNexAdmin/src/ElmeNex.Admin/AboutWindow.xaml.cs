@@ -4,6 +4,7 @@ using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Navigation;
+using ElmeNex.Core.Models;
 using ElmeNex.Core.Updates;
 
 namespace ElmeNex.Admin;
@@ -23,16 +24,10 @@ public partial class AboutWindow : Window
         InitializeComponent();
 
         var version = ProductVersion.OfRunningProgram()?.ToString() ?? "неизвестна";
-        NameText.Text = "DrasaLio USB";
+        NameText.Text = ProductInfo.Name;
         VersionText.Text = $"Версия {version}";
-        DisclaimerTitleText.Text = "Ограничение ответственности";
-        DisclaimerText.Text =
-            "Данное программное обеспечение распространяется свободно. Программное обеспечение поставляется "
-            + "по принципу \"AS IS\" (\"как есть\"). Никакие гарантии не прилагаются и не предусматриваются. "
-            + "Вы используете данное программное обеспечение на свой страх и риск. Автор не отвечает ни за "
-            + "какие потери или искажения данных, нарушения работоспособности других программ и системы, а "
-            + "также за любую упущенную выгоду в процессе использования или неправильного использования "
-            + "данного программного продукта.";
+        DisclaimerTitleText.Text = ProductInfo.DisclaimerTitle;
+        DisclaimerText.Text = ProductInfo.Disclaimer;
         CreditText.Text = "Developed by Oblevan special for Evralia";
         SiteLink.NavigateUri = new Uri("https://usb-gate.example");
         SiteLink.Inlines.Add("https://usb-gate.example");
@@ -84,7 +79,7 @@ public partial class AboutWindow : Window
         }
         catch (Exception ex)
         {
-            MessageBox.Show($"Не удалось открыть сайт: {ex.Message}", "DrasaLio USB", MessageBoxButton.OK, MessageBoxImage.Warning);
+            MessageBox.Show($"Не удалось открыть сайт: {ex.Message}", ProductInfo.Name, MessageBoxButton.OK, MessageBoxImage.Warning);
         }
     }
 

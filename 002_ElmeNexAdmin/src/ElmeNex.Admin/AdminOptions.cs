@@ -1,5 +1,7 @@
 using System.IO;
 using System.Text.Json;
+using ElmeNex.Core.Models;
+using ElmeNex.Core.Policy;
 using Microsoft.Win32;
 
 namespace ElmeNex.Admin;
@@ -14,14 +16,14 @@ public sealed class AdminOptions
     private const string RegistryKeyPath = @"SOFTWARE\ElmeNex";
 
     /// <summary>Путь к файлу политики.</summary>
-    public string PolicyPath { get; set; } = @"\\server\elmenex$\policy.json";
+    public string PolicyPath { get; set; } = PolicyStore.PlaceholderPath;
 
     /// <summary>Разрешена ли автоматическая проверка новых выпусков.</summary>
     public bool CheckUpdates { get; set; } = true;
 
     /// <summary>Папка журнала: <c>%ProgramData%\DrasaLio USB\logs</c>.</summary>
     public string LogDirectory { get; set; } = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "DrasaLio USB", "logs");
+        Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), ProductInfo.FolderName, "logs");
 
     /// <summary>Загружает параметры: реестр, затем файл рядом с программой, иначе значения по умолчанию.</summary>
     public static AdminOptions Load()

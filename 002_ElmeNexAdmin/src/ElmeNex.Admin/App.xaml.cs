@@ -1,4 +1,5 @@
 using System.Windows;
+using ElmeNex.Core.Models;
 
 namespace ElmeNex.Admin;
 
@@ -21,7 +22,7 @@ public partial class App : Application
         MessageBox.Show(
             $"Ошибка: {e.Exception.Message}\n\nОкно остаётся открытым. Если в политике есть несохранённые правки, "
             + "сохраните или перечитайте её.",
-            "DrasaLio USB",
+            ProductInfo.Name,
             MessageBoxButton.OK,
             MessageBoxImage.Error);
         e.Handled = true;

@@ -2,6 +2,7 @@ using System.ComponentModel;
 using System.IO;
 using System.Windows;
 using ElmeNex.Admin.Views;
+using ElmeNex.Core.Models;
 using ElmeNex.Core.Policy;
 
 namespace ElmeNex.Admin;
@@ -20,7 +21,7 @@ public partial class MainWindow : Window
     public MainWindow()
     {
         InitializeComponent();
-        Title = "DrasaLio USB – управление";
+        Title = $"{ProductInfo.Name} – управление";
         _policyView = new PolicyView(_options, OnPolicyChangedInPolicyTab);
         _devicesView = new DevicesView(_options, OnPolicyChangedInDevicesTab);
         JournalHost.Content = new JournalView(_options, RefreshStatus);
@@ -35,7 +36,7 @@ public partial class MainWindow : Window
         if (_policyView.HasUnsavedChanges
             && MessageBox.Show(
                 "В политике есть несохранённые правки. Закрыть окно и потерять их?",
-                "DrasaLio USB",
+                ProductInfo.Name,
                 MessageBoxButton.OKCancel,
                 MessageBoxImage.Warning) != MessageBoxResult.OK)
         {
@@ -101,7 +102,7 @@ public partial class MainWindow : Window
             }
 
             var policy = result.Policy!;
-            var mode = policy.EnforcementMode == ElmeNex.Core.Models.EnforcementMode.Enforce
+            var mode = policy.EnforcementMode == EnforcementMode.Enforce
                 ? "применение решений"
                 : "наблюдение";
             return (policy.Version.ToString(), mode);

@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Navigation;
 using ElmeNex.Admin.Updates;
+using ElmeNex.Core.Models;
 using ElmeNex.Core.Updates;
 
 namespace ElmeNex.Admin;
@@ -140,7 +141,7 @@ public partial class UpdateWindow : Window
             && MessageBox.Show(this,
                    "В политике есть несохранённые правки. Установка закроет окно управления, и они пропадут."
                    + "\n\nПродолжить без сохранения?",
-                   "DrasaLio USB", MessageBoxButton.OKCancel, MessageBoxImage.Warning) != MessageBoxResult.OK)
+                   ProductInfo.Name, MessageBoxButton.OKCancel, MessageBoxImage.Warning) != MessageBoxResult.OK)
         {
             return;
         }
@@ -174,7 +175,7 @@ public partial class UpdateWindow : Window
                 + "\n\nСлужба на время установки остановится и снимет запреты, а после установки поднимется сама"
                 + " и вернёт их. Значок в области уведомлений закроется и вернётся сам."
                 + " Путь к файлу политики сохранится.",
-                "DrasaLio USB", MessageBoxButton.OK, MessageBoxImage.Information);
+                ProductInfo.Name, MessageBoxButton.OK, MessageBoxImage.Information);
             StatusText.Text = "Запускаю установщик…";
 
             if (PackageInstall.Start(result.Path!, release, quiet: false) is { } startError)
@@ -218,7 +219,7 @@ public partial class UpdateWindow : Window
         catch (Exception ex)
         {
             MessageBox.Show(this, "Не удалось открыть сайт: " + ex.Message,
-                "DrasaLio USB", MessageBoxButton.OK, MessageBoxImage.Warning);
+                ProductInfo.Name, MessageBoxButton.OK, MessageBoxImage.Warning);
         }
     }
 }

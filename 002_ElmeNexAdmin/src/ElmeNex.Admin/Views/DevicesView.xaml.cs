@@ -205,7 +205,7 @@ public partial class DevicesView : UserControl {
                 : RuleFactory.ForSerial(row.Source, action, OwnerBox.Text, current.Rules);
         }
         catch (InvalidOperationException ex) {
-            MessageBox.Show(ex.Message, "DrasaLio USB", MessageBoxButton.OK, MessageBoxImage.Warning);
+            MessageBox.Show(ex.Message, ProductInfo.Name, MessageBoxButton.OK, MessageBoxImage.Warning);
             return;
         }
 
@@ -224,7 +224,7 @@ public partial class DevicesView : UserControl {
               + $"Заменить его на {ActionText.Of(action)}?";
         if (note is not null) confirmation += "\n\n" + note;
         if (replacing is null) confirmation += "\n\nДописать в политику?";
-        if (MessageBox.Show(confirmation, "DrasaLio USB", MessageBoxButton.OKCancel, MessageBoxImage.Question) != MessageBoxResult.OK) return;
+        if (MessageBox.Show(confirmation, ProductInfo.Name, MessageBoxButton.OKCancel, MessageBoxImage.Question) != MessageBoxResult.OK) return;
         Save(current, rule, replacing);
     }
 
@@ -261,10 +261,10 @@ public partial class DevicesView : UserControl {
                 ? $"Политику изменил другой администратор: на шаре версия {current}, у вас была {policy.Version}."
                 : "Политику изменили в обход окна: номер версии тот же, а содержимое файла другое.";
             if (MessageBox.Show(found + "\n\nПеречитать политику? Правило не сохранено.",
-                    "DrasaLio USB", MessageBoxButton.OKCancel, MessageBoxImage.Warning) == MessageBoxResult.OK) _ = LoadAsync();
+                    ProductInfo.Name, MessageBoxButton.OKCancel, MessageBoxImage.Warning) == MessageBoxResult.OK) _ = LoadAsync();
         }
         else {
-            MessageBox.Show("Не удалось сохранить политику: " + result.Error, "DrasaLio USB", MessageBoxButton.OK, MessageBoxImage.Error);
+            MessageBox.Show("Не удалось сохранить политику: " + result.Error, ProductInfo.Name, MessageBoxButton.OK, MessageBoxImage.Error);
         }
     }
 

@@ -290,7 +290,7 @@ public partial class JournalView : UserControl
         }
         catch (Exception ex)
         {
-            MessageBox.Show("Не удалось выгрузить: " + ex.Message, "DrasaLio USB", MessageBoxButton.OK, MessageBoxImage.Error);
+            MessageBox.Show("Не удалось выгрузить: " + ex.Message, ProductInfo.Name, MessageBoxButton.OK, MessageBoxImage.Error);
         }
     }
 

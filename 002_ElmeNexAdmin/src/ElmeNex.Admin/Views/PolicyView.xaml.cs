@@ -236,7 +236,7 @@ public partial class PolicyView : UserControl
     private void OnReloadClick(object sender, RoutedEventArgs e)
     {
         if (_dirty && MessageBox.Show("Несохранённые правки будут потеряны. Перечитать политику?",
-                "DrasaLio USB", MessageBoxButton.OKCancel, MessageBoxImage.Warning) != MessageBoxResult.OK)
+                ProductInfo.Name, MessageBoxButton.OKCancel, MessageBoxImage.Warning) != MessageBoxResult.OK)
             return;
         _ = ReloadAsync();
         _ = LoadDevicesAsync();
@@ -260,7 +260,7 @@ public partial class PolicyView : UserControl
     {
         if (RulesGrid.SelectedItem is not RuleRow row) return;
         if (MessageBox.Show($"Удалить правило {row.Id} ({row.Match})?",
-                "DrasaLio USB", MessageBoxButton.OKCancel, MessageBoxImage.Question) != MessageBoxResult.OK)
+                ProductInfo.Name, MessageBoxButton.OKCancel, MessageBoxImage.Question) != MessageBoxResult.OK)
             return;
         _editedRules.RemoveAll(r => r.Id == row.Source.Id);
         RefreshRules();
@@ -300,7 +300,7 @@ public partial class PolicyView : UserControl
         if (!int.TryParse(RetentionBox.Text, NumberStyles.None, CultureInfo.InvariantCulture, out var retentionDays) ||
             retentionDays <= 0)
         {
-            MessageBox.Show("Срок хранения должен быть целым числом больше нуля.", "DrasaLio USB",
+            MessageBox.Show("Срок хранения должен быть целым числом больше нуля.", ProductInfo.Name,
                 MessageBoxButton.OK, MessageBoxImage.Warning);
             return null;
         }
@@ -312,7 +312,7 @@ public partial class PolicyView : UserControl
             if (!InstallWindow.TryParse(UpdateWindowBox.Text.Trim(), out var window))
             {
                 MessageBox.Show("Часы установки обновлений записываются как «02:00-05:00». " +
-                                "Пусто – служба обновления не ставит.", "DrasaLio USB",
+                                "Пусто – служба обновления не ставит.", ProductInfo.Name,
                     MessageBoxButton.OK, MessageBoxImage.Warning);
                 return null;
             }
@@ -366,12 +366,12 @@ public partial class PolicyView : UserControl
         if (result.Conflict)
         {
             if (MessageBox.Show(ConflictText(result, loaded.Version) + "\n\nПеречитать политику? Ваши правки будут потеряны.",
-                    "DrasaLio USB", MessageBoxButton.OKCancel, MessageBoxImage.Warning) == MessageBoxResult.OK)
+                    ProductInfo.Name, MessageBoxButton.OKCancel, MessageBoxImage.Warning) == MessageBoxResult.OK)
                 _ = ReloadAsync();
             return;
         }
 
-        MessageBox.Show("Не удалось сохранить политику: " + result.Error, "DrasaLio USB",
+        MessageBox.Show("Не удалось сохранить политику: " + result.Error, ProductInfo.Name,
             MessageBoxButton.OK, MessageBoxImage.Error);
     }
 
@@ -394,7 +394,7 @@ public partial class PolicyView : UserControl
                 "Включается применение решений. С этого момента служба начнёт реально ограничивать " +
                 "носители на всех машинах, где действует эта политика.\n\n" +
                 $"По умолчанию:\n{defaultText}\n\nПравил в политике: {edited.Rules.Count}.\n\nВключить?",
-                "DrasaLio USB", MessageBoxButton.OKCancel, MessageBoxImage.Warning) == MessageBoxResult.OK;
+                ProductInfo.Name, MessageBoxButton.OKCancel, MessageBoxImage.Warning) == MessageBoxResult.OK;
     }
 
     private static string SelectedTag(ComboBox box) =>

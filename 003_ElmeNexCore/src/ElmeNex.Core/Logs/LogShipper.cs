@@ -1,3 +1,5 @@
+using ElmeNex.Core.Journal;
+
 namespace ElmeNex.Core.Logs;
 
 // Отгрузка файлов журнала в сетевой каталог — копирование.
@@ -26,7 +28,7 @@ public sealed class LogShipper
         try
         {
             Directory.CreateDirectory(target);
-            files = Directory.GetFiles(_localLogDirectory, "elmenex-*.jsonl");
+            files = Directory.GetFiles(_localLogDirectory, JournalJson.FilePrefix + "*" + JournalJson.FileSuffix);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException
                                          or NotSupportedException or ArgumentException)

@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Security.Cryptography;
+using ElmeNex.Core.Models;
 
 namespace ElmeNex.Core.Updates;
 
@@ -18,7 +19,7 @@ public static class PackageInstall
     public static string PathFor(ReleaseManifest release) =>
         Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
-            "DrasaLio USB", "updates", $"ElmeNex-{release.Version}.msi");
+            ProductInfo.FolderName, "updates", $"ElmeNex-{release.Version}.msi");
 
     /// <summary>
     /// Создать папку пакетов и удалить старые msi, оставив только пакет
