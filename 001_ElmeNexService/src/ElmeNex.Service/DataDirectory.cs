@@ -68,10 +68,10 @@ internal static class DataDirectory
 
         foreach (var sub in root.EnumerateDirectories())
         {
-            var sreason = FindTampering(sub);
-            if (sreason != null)
+            var subReason = FindTampering(sub);
+            if (subReason != null)
             {
-                return $"подкаталог {sub.Name} {sreason}";
+                return $"подкаталог {sub.Name} {subReason}";
             }
         }
 

@@ -368,7 +368,7 @@ public sealed class DeviceEventHandler
         }
     }
 
-    private ElmeNex.Core.Devices.RawDeviceProperties? ReadDisk(DeviceArrivalEventArgs args)
+    private RawDeviceProperties? ReadDisk(DeviceArrivalEventArgs args)
     {
         var raw = _wmi.TryReadDisk(args.InstanceId);
         if (raw is not null)
@@ -735,7 +735,7 @@ public sealed class DeviceEventHandler
         var wanted = RequiresEnforcement(device, decision, policy)
             ? decision.Action
             : DeviceAction.Allow;
-        var current = _applied.TryGetValue(instanceId, out var a) ? a : DeviceAction.Allow;
+        var current = _applied.TryGetValue(instanceId, out var applied) ? applied : DeviceAction.Allow;
         if (current == DeviceAction.Block)
         {
             return;

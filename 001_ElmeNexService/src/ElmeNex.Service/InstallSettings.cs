@@ -23,8 +23,8 @@ internal static class InstallSettings
         try
         {
             using var key = Registry.LocalMachine.OpenSubKey(KeyPath);
-            string? v = key?.GetValue(PolicyPathValue) as string;
-            return v is { Length: > 0 } ? v : null;
+            string? path = key?.GetValue(PolicyPathValue) as string;
+            return path is { Length: > 0 } ? path : null;
         }
         catch (Exception)
         {

@@ -33,17 +33,17 @@ internal static class RestoreDecision
 
         // Vid/Pid come from the device's own instance id when it is a USB id, otherwise from its
         // USB ancestor.
-        var vidPid = (instanceId.StartsWith(@"USB\", StringComparison.OrdinalIgnoreCase)
+        var (vid, pid) = (instanceId.StartsWith(@"USB\", StringComparison.OrdinalIgnoreCase)
             ? instanceId
-            : usbAncestorId) is { } u
-            ? DeviceIdentity.ParseUsbVidPid(u)
-            : ((string?)null, (string?)null);
+            : usbAncestorId) is { } usbId
+            ? DeviceIdentity.ParseUsbVidPid(usbId)
+            : (null, null);
         var info = new DeviceInfo(
             instanceId,
             DeviceIdentity.ExtractSerial(instanceId),
             DeviceIdentity.HasTrustedSerial(instanceId),
-            vidPid.Item1,
-            vidPid.Item2,
+            vid,
+            pid,
             Vendor: null,
             Product: null,
             cls,

@@ -238,7 +238,7 @@ public sealed class Worker : BackgroundService
             var cutoff = today.AddDays(-_policyStore.Current.Log.RetentionDays);
             var events = JournalReader.ReadDirectory(
                 _options.LogDirectory, from: cutoff, to: today);
-            var summary = ElmeNex.Core.Journal.DeviceSummary.Build(events);
+            var summary = DeviceSummary.Build(events);
 
             var outcome = _strictMode.Sync(_policyStore.Current, summary);
             if (outcome.IsNewConflict)

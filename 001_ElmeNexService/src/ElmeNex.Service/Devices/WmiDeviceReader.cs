@@ -19,7 +19,7 @@ public sealed class WmiDeviceReader : IDeviceReader
 		using var searcher = new ManagementObjectSearcher(query);
 		using ManagementObjectCollection results = searcher.Get();
 
-		foreach (ManagementObject? item in results.Cast<ManagementObject>())
+		foreach (ManagementObject item in results)
 		{
 			using ManagementObject disk = item;
 			string mediaType = disk["MediaType"] as string ?? string.Empty;
@@ -52,7 +52,7 @@ public sealed class WmiDeviceReader : IDeviceReader
 			"SELECT Name, Manufacturer FROM Win32_PnPEntity WHERE PNPDeviceID = '" +
 			EscapeForWql(instanceId) + "'");
 
-		foreach (ManagementObject item in search.Get().Cast<ManagementObject>())
+		foreach (ManagementObject item in search.Get())
 		{
 			using ManagementObject entity = item;
 			string? vendor = (entity["Manufacturer"] as string)?.Trim();
@@ -70,7 +70,7 @@ public sealed class WmiDeviceReader : IDeviceReader
 		using var searcher = new ManagementObjectSearcher(query);
 		using ManagementObjectCollection results = searcher.Get();
 
-		foreach (ManagementObject? item in results.Cast<ManagementObject>())
+		foreach (ManagementObject item in results)
 		{
 			using ManagementObject disk = item;
 			return disk["DeviceID"] as string; // вида \\.\PHYSICALDRIVE1
@@ -89,7 +89,7 @@ public sealed class WmiDeviceReader : IDeviceReader
 		using var diskSearcher = new ManagementObjectSearcher(diskQuery);
 		using ManagementObjectCollection disks = diskSearcher.Get();
 
-		foreach (ManagementObject? diskItem in disks.Cast<ManagementObject>())
+		foreach (ManagementObject diskItem in disks)
 		{
 			using ManagementObject disk = diskItem;
 			string? deviceId = disk["DeviceID"] as string;
@@ -101,7 +101,7 @@ public sealed class WmiDeviceReader : IDeviceReader
 			using var partitionSearcher = new ManagementObjectSearcher(partitionQuery);
 			using ManagementObjectCollection partitions = partitionSearcher.Get();
 
-			foreach (ManagementObject? partitionItem in partitions.Cast<ManagementObject>())
+			foreach (ManagementObject partitionItem in partitions)
 			{
 				using ManagementObject partition = partitionItem;
 				AddVolumesOfPartition(partition, result);
@@ -123,7 +123,7 @@ public sealed class WmiDeviceReader : IDeviceReader
 		using var searcher = new ManagementObjectSearcher(volumeQuery);
 		using ManagementObjectCollection found = searcher.Get();
 
-		foreach (ManagementObject? item in found.Cast<ManagementObject>())
+		foreach (ManagementObject item in found)
 		{
 			using ManagementObject volume = item;
 
@@ -172,7 +172,7 @@ public sealed class WmiDeviceReader : IDeviceReader
 		using ManagementObjectCollection results = searcher.Get();
 
 		var ids = new List<string>();
-		foreach (ManagementObject item in results.Cast<ManagementObject>())
+		foreach (ManagementObject item in results)
 		{
 			using ManagementObject disk = item;
 			string? pnp = disk["PNPDeviceID"] as string;

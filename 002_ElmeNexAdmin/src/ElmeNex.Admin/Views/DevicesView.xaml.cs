@@ -279,9 +279,9 @@ public partial class DevicesView : UserControl {
         row.FirstSeen.ToString("yyyy-MM-dd"),
         row.LastSeen.ToString("yyyy-MM-dd"),
         row.AttachCount,
-        StatusText2(row)) { Source = row };
+        StatusOf(row)) { Source = row };
 
-    internal static string StatusText2(DeviceSummaryRow row) {
+    internal static string StatusOf(DeviceSummaryRow row) {
         var connection = row.Connected ? "подключён" : "отключён";
         if (row.LastDecision is not { } decision) return connection;
         var suffix = decision == DeviceAction.Allow || row.LastApplied ? "" : " (не применено)";

@@ -42,10 +42,10 @@ public static class UsbInterfaces
 
         foreach (var id in compatibleIds)
         {
-            var interface_ = TryParseOne(id, out var parts);
-            if (interface_ != null && parts > bestParts)
+            var parsed = TryParseOne(id, out var parts);
+            if (parsed != null && parts > bestParts)
             {
-                best = interface_;
+                best = parsed;
                 bestParts = parts;
             }
         }

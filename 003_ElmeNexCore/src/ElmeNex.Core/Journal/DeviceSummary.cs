@@ -38,7 +38,7 @@ public static class DeviceSummary
             if (attaches.Count == 0) continue;
             var last = attaches[^1];
             var device = last.Device!;
-            var lastAttach = items.Last(e => e.Event != JournalEventKind.Detach);
+            var lastDecided = items.Last(e => e.Event != JournalEventKind.Detach);
             var connected = items.Where(e => e.Event is JournalEventKind.Attach or JournalEventKind.Detach).ToList();
             rows.Add(new DeviceSummaryRow(
                 Key: group.Key,
@@ -55,9 +55,9 @@ public static class DeviceSummary
                 LastSeen: connected[^1].Ts,
                 AttachCount: attaches.Count,
                 Connected: connected[^1].Event == JournalEventKind.Attach,
-                LastDecision: lastAttach.Decision?.Action,
+                LastDecision: lastDecided.Decision?.Action,
                 device.Interfaces,
-                LastApplied: lastAttach.Applied == true));
+                LastApplied: lastDecided.Applied == true));
         }
         return rows;
     }
