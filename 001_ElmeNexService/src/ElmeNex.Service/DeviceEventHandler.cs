@@ -27,7 +27,7 @@ public sealed class DeviceEventHandler
 
     private readonly JournalWriter _journal;
 
-    private readonly IDeviceReader _wmi;
+    private readonly IDeviceReader _reader;
 
     private readonly IEnforcer _enforcer;
 
@@ -73,7 +73,7 @@ public sealed class DeviceEventHandler
     public DeviceEventHandler(
         PolicyStore policyStore,
         JournalWriter journal,
-        IDeviceReader wmi,
+        IDeviceReader reader,
         IEnforcer enforcer,
         ILogger logger,
         TimeSpan? volumeWindow = null,
@@ -84,7 +84,7 @@ public sealed class DeviceEventHandler
     {
         _policyStore = policyStore;
         _journal = journal;
-        _wmi = wmi;
+        _reader = reader;
         _enforcer = enforcer;
         _logger = logger;
         _agent = agent;
@@ -102,7 +102,7 @@ public sealed class DeviceEventHandler
 
     public async Task ScanAttached()
     {
-        foreach (var diskId in _wmi.ReadAttachedDiskIds())
+        foreach (var diskId in _reader.ReadAttachedDiskIds())
         {
             await HandleArrival(new DeviceArrivalEventArgs(
                 string.Empty, diskId, DeviceInterfaceWatcher.DiskInterface));
@@ -114,7 +114,7 @@ public sealed class DeviceEventHandler
         foreach (var interfaceClass in new[]
                      { DeviceInterfaceWatcher.PortableDeviceInterface, DeviceInterfaceWatcher.SmartCardReaderInterface })
         {
-            foreach (var nodeId in _wmi.ReadNodesWithInterface(interfaceClass))
+            foreach (var nodeId in _reader.ReadNodesWithInterface(interfaceClass))
             {
                 await HandleArrival(new DeviceArrivalEventArgs(string.Empty, nodeId, interfaceClass));
             }
@@ -370,7 +370,7 @@ public sealed class DeviceEventHandler
 
     private RawDeviceProperties? ReadDisk(DeviceArrivalEventArgs args)
     {
-        var raw = _wmi.TryReadDisk(args.InstanceId);
+        var raw = _reader.TryReadDisk(args.InstanceId);
         if (raw is not null)
         {
             return raw;
@@ -385,7 +385,7 @@ public sealed class DeviceEventHandler
         while (DateTimeOffset.Now < end)
         {
             Thread.Sleep(RetryStep);
-            raw = _wmi.TryReadDisk(args.InstanceId);
+            raw = _reader.TryReadDisk(args.InstanceId);
             if (raw is not null)
             {
                 return raw;
@@ -409,7 +409,7 @@ public sealed class DeviceEventHandler
         var (vid, pid) = DeviceIdentity.ParseUsbVidPid(args.InstanceId);
         var names = ReadNames(args.InstanceId);
         var raw = new RawDeviceProperties(args.InstanceId, null, vid, pid, names.Vendor, names.Product,
-            null, false, false, null, Interfaces: _wmi.ReadInterfaces(args.InstanceId), IsPortable: true);
+            null, false, false, null, Interfaces: _reader.ReadInterfaces(args.InstanceId), IsPortable: true);
         var info = DeviceInfoBuilder.Build(raw, Array.Empty<VolumeInfo>());
         RegisterArrival(info);
         return info;
@@ -479,26 +479,26 @@ public sealed class DeviceEventHandler
         var end = DateTimeOffset.Now + _diskWindow;
         while (true)
         {
-            var childId = _wmi.TryFindStorageChildId(usbId);
+            var childId = _reader.TryFindStorageChildId(usbId);
             if (childId is not null)
             {
-                if (_wmi.IsNodeDisabled(childId))
+                if (_reader.IsNodeDisabled(childId))
                 {
                     return new UsbNodeContents(childId);
                 }
 
-                if (_wmi.TryReadDisk(childId) is not null)
+                if (_reader.TryReadDisk(childId) is not null)
                 {
                     return default;
                 }
             }
 
-            if (_wmi.HasDeviceInterface(usbId, DeviceInterfaceWatcher.PortableDeviceInterface))
+            if (_reader.HasDeviceInterface(usbId, DeviceInterfaceWatcher.PortableDeviceInterface))
             {
                 return new UsbNodeContents(Portable: true);
             }
 
-            if (_wmi.HasDeviceInterface(usbId, DeviceInterfaceWatcher.SmartCardReaderInterface))
+            if (_reader.HasDeviceInterface(usbId, DeviceInterfaceWatcher.SmartCardReaderInterface))
             {
                 return new UsbNodeContents(SmartCard: true);
             }
@@ -518,7 +518,7 @@ public sealed class DeviceEventHandler
         {
             try
             {
-                var usbId = _wmi.TryFindUsbAncestorId(diskId);
+                var usbId = _reader.TryFindUsbAncestorId(diskId);
                 if (usbId is null)
                 {
                     continue;
@@ -552,7 +552,7 @@ public sealed class DeviceEventHandler
             names.Product,
             _disabledNodes?.TryReadClass(diskId) ?? DeviceClass.Flash,
             Array.Empty<VolumeInfo>(),
-            _wmi.ReadInterfaces(diskId));
+            _reader.ReadInterfaces(diskId));
 
         if (!_known.TryAdd(diskId, device))
         {
@@ -593,7 +593,7 @@ public sealed class DeviceEventHandler
     {
         try
         {
-            return _wmi.TryReadNames(instanceId);
+            return _reader.TryReadNames(instanceId);
         }
         catch (Exception ex)
         {
@@ -607,7 +607,7 @@ public sealed class DeviceEventHandler
         var end = DateTimeOffset.Now + _volumeWindow;
         while (DateTimeOffset.Now < end)
         {
-            var volumes = _wmi.ReadVolumes(instanceId);
+            var volumes = _reader.ReadVolumes(instanceId);
             if (volumes.Count > 0)
             {
                 return volumes;

@@ -9,7 +9,7 @@ namespace ElmeNex.Service.Enforcement;
 /// <summary>
 /// Реальное применение политики к устройству Windows.
 /// Возвращает исход каждого шага, чтобы отказ видели и оператор, и система
-/// контроля, - без звуковых иллюзий.
+/// контроля, - без молчаливых успехов.
 /// </summary>
 public sealed class WindowsEnforcer : IEnforcer
 {

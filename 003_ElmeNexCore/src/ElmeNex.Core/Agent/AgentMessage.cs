@@ -70,7 +70,7 @@ public sealed record AgentMessage
     public string Detail { get; init; }
 
     /// <summary>
-    /// What the service did to the device, in the form of an abstract action — “RO”.
+    /// What the service did to the device, as the action's machine name: allow, readonly or block.
     /// </summary>
     public string Action { get; init; }
 

@@ -53,7 +53,7 @@ public static class JournalEventKind
     public const string StrictModeConflict = "strict_mode_conflict";
 
     /// <summary>
-    /// New versions has been fetched on partner site.
+    /// A newer version has been found on the update site.
     /// </summary>
     public const string UpdateAvailable = "update_available";
 

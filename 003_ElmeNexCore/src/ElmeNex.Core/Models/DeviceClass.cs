@@ -1,7 +1,7 @@
 namespace ElmeNex.Core.Models;
 
 /// <summary>
-/// Device class for ClassAction and DevicesOnly sections.
+/// Device class for the policy's defaults and the journal.
 /// </summary>
 public enum DeviceClass
 {

@@ -13,4 +13,4 @@ public sealed record DeviceInfo(
     string? Product,
     DeviceClass Class,
     IReadOnlyList<VolumeInfo> Volumes,
-    IReadOnlyList<string>? Interfaces = null); // full "Class.SubClass.Protocol" list for mass-storage devices
+    IReadOnlyList<string>? Interfaces = null); // USB interfaces as "class:subclass:protocol"

@@ -11,7 +11,7 @@ public enum EnforcementMode
     Audit,
 
     /// <summary>
-    /// Enforcement: The restrictions is realy applyed.
+    /// Enforcement: the restrictions are really applied.
     /// </summary>
     Enforce,
 }

@@ -8,14 +8,14 @@ namespace ElmeNex.Core.Models;
 public static class ProductInfo
 {
     /// <summary>
-    /// The name of the product, it is displayed when dialing the device mouse over in the notification area.
+    /// The name of the product; it is shown when the mouse hovers over the icon in the notification area.
     /// </summary>
     public const string Name = "DrasaLio USB";
 
     /// <summary>
     /// The folder name in Program Files and ProgramData.
     ///
-    /// For the installer it is passed to Inno Setup as the default value of {autopf} and {commonappdata} directories — these paths for the installed product are kept in one place. In settings v1.0 (DOS and early builds)
+    /// The service's data folder and the update package folder are built from it, so these paths are kept in one place.
     /// </summary>
     public const string FolderName = "DrasaLio USB";
 

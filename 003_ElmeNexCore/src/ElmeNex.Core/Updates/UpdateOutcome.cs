@@ -11,12 +11,12 @@ public enum UpdateOutcome
     UpToDate,
 
     /// <summary>
-    /// There is a newer version on the partner site.
+    /// There is a newer version on the update site.
     /// </summary>
     Available,
 
     /// <summary>
-    /// The partner site is not available: the check must be repeated.
+    /// The update site is not available: the check must be repeated.
     /// </summary>
     Failed,
 }
