@@ -29,7 +29,14 @@ internal sealed class FakeReader : IDeviceReader
         return raw;
     }
 
-    public RawDeviceProperties? TryReadDisk(string instanceId) => Disks.GetValueOrDefault(instanceId);
+    public Action<string>? Reading { get; set; }
+
+    public RawDeviceProperties? TryReadDisk(string instanceId)
+    {
+        Reading?.Invoke(instanceId);
+        return Disks.GetValueOrDefault(instanceId);
+    }
+
     public PnpNames TryReadNames(string instanceId) => new("SanDisk", "Cruzer");
     public string? TryReadPhysicalDrivePath(string instanceId) => Disks.ContainsKey(instanceId) ? @"\\.\PHYSICALDRIVE1" : null;
     public IReadOnlyList<VolumeInfo> ReadVolumes(string instanceId) => [new("E:", null, "FAT32", null, 1)];

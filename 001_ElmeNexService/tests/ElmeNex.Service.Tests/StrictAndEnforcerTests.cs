@@ -4,6 +4,7 @@ using ElmeNex.Core.Models;
 using ElmeNex.Core.Policy;
 using ElmeNex.Core.Strict;
 using ElmeNex.Service.Agent;
+using ElmeNex.Service.Devices;
 using ElmeNex.Service.Enforcement;
 using ElmeNex.Service.Interop;
 using ElmeNex.Service.Strict;
@@ -81,7 +82,7 @@ public class WindowsEnforcerTests
         retryDelay: TimeSpan.Zero);
 
     [Fact]
-    public void Block_RetriesUntilTheNodeIsDisabled_AndVanishedNodeIsGone()
+    public void Block_RetriesUntilTheNodeIsDisabled_AndVanishedNodeIsGone_AndALockedLedgerIsNotOverwritten()
     {
         using var dir = new TempDir();
         var attempts = 0;
@@ -96,6 +97,10 @@ public class WindowsEnforcerTests
 
         var never = Enforcer(dir, _ => NodeResult.Failed(5, "CM_Disable_DevNode"), _ => EnforcementOutcome.Ok).Apply(Flash, DeviceAction.Block);
         Assert.Equal((false, false, 5), (never.Succeeded, never.DeviceGone, never.NativeCode));
+
+        using (new FileStream(dir.File("disabled.json"), FileMode.Open, FileAccess.Read, FileShare.None))
+            Enforcer(dir, _ => NodeResult.Ok, _ => EnforcementOutcome.Ok).Apply(Flash with { InstanceId = @"USBSTOR\DISK\BB&0" }, DeviceAction.Block);
+        Assert.Equal([Flash.InstanceId], new InstanceIdStore(dir.File("disabled.json"), NullLogger.Instance).ReadAll());
     }
 
     [Fact]
@@ -106,6 +111,26 @@ public class WindowsEnforcerTests
 
         Assert.Equal((false, false), (outcome.Succeeded, outcome.MarkLeft));
         Assert.Empty(new InstanceIdStore(dir.File("readonly.json"), NullLogger.Instance).ReadAll());
+    }
+}
+
+public class MediaPollerTests
+{
+    [Fact]
+    public void DeviceForgottenDuringAPollPassIsNotWatchedAgain()
+    {
+        var reader = new FakeReader();
+        var raw = reader.Plug("AA");
+        using var poller = new MediaPoller(reader, NullLogger.Instance, Timeout.InfiniteTimeSpan);
+        var changes = new List<MediaChange>();
+        poller.Start(changes.Add);
+        poller.Watch(raw.InstanceId, hasMedia: false);
+
+        reader.Disks[raw.InstanceId] = raw with { HasMedia = true };
+        reader.Reading = poller.Forget;
+        poller.PollOnce();
+
+        Assert.Equal((0, 0), (poller.WatchedCount, changes.Count));
     }
 }
 

@@ -124,12 +124,12 @@ public sealed class MediaPoller : IDisposable
 			return;
 		}
 
-		if (hasMedia == hadMedia)
+		// Забытое за время прохода устройство обратно под опрос не берётся.
+		if (hasMedia == hadMedia || !_watched.TryUpdate(instanceId, hasMedia, hadMedia))
 		{
 			return;
 		}
 
-		_watched[instanceId] = hasMedia;
 		_onChange?.Invoke(new MediaChange(instanceId, hasMedia));
 	}
 

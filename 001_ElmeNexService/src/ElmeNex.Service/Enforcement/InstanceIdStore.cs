@@ -31,7 +31,7 @@ public sealed class InstanceIdStore
     {
         lock (_gate)
         {
-            return Read().Select(e => e.InstanceId).ToList();
+            return (Read() ?? new List<DisabledNode>()).Select(e => e.InstanceId).ToList();
         }
     }
 
@@ -40,7 +40,7 @@ public sealed class InstanceIdStore
     {
         lock (_gate)
         {
-            return Read();
+            return Read() ?? new List<DisabledNode>();
         }
     }
 
@@ -49,7 +49,7 @@ public sealed class InstanceIdStore
     {
         lock (_gate)
         {
-            return Read().FirstOrDefault(e => Same(e.InstanceId, instanceId))?.Class;
+            return Read()?.FirstOrDefault(e => Same(e.InstanceId, instanceId))?.Class;
         }
     }
 
@@ -62,6 +62,8 @@ public sealed class InstanceIdStore
         lock (_gate)
         {
             var all = Read();
+            if (all is null) return;
+
             var index = all.FindIndex(e => Same(e.InstanceId, instanceId));
             if (index < 0)
             {
@@ -82,7 +84,7 @@ public sealed class InstanceIdStore
         lock (_gate)
         {
             var all = Read();
-            if (all.RemoveAll(e => Same(e.InstanceId, instanceId)) == 0) return;
+            if (all is null || all.RemoveAll(e => Same(e.InstanceId, instanceId)) == 0) return;
 
             Write(all);
         }
@@ -96,7 +98,8 @@ public sealed class InstanceIdStore
         }
     }
 
-    private List<DisabledNode> Read()
+    /// <summary>null — файл есть, но не прочитан: записывать поверх него нельзя.</summary>
+    private List<DisabledNode>? Read()
     {
         try
         {
@@ -131,7 +134,7 @@ public sealed class InstanceIdStore
         catch (Exception e)
         {
             _logger.LogError(e, "Не удалось прочитать список отключённых узлов {Path}", _path);
-            return new List<DisabledNode>();
+            return e is IOException or UnauthorizedAccessException ? null : new List<DisabledNode>();
         }
     }
 
