@@ -257,6 +257,7 @@ public partial class DevicesView : UserControl {
             _ = LoadAsync();
         }
         else if (result.Conflict) {
+            StatusText.Text = "Правило не сохранено: политику изменили.";
             var found = result.CurrentVersion is { } current && current != policy.Version
                 ? $"Политику изменил другой администратор: на шаре версия {current}, у вас была {policy.Version}."
                 : "Политику изменили в обход окна: номер версии тот же, а содержимое файла другое.";
@@ -264,6 +265,7 @@ public partial class DevicesView : UserControl {
                     ProductInfo.Name, MessageBoxButton.OKCancel, MessageBoxImage.Warning) == MessageBoxResult.OK) _ = LoadAsync();
         }
         else {
+            StatusText.Text = "Правило не сохранено: " + result.Error;
             MessageBox.Show("Не удалось сохранить политику: " + result.Error, ProductInfo.Name, MessageBoxButton.OK, MessageBoxImage.Error);
         }
     }

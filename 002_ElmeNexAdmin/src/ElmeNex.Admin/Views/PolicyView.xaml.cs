@@ -350,9 +350,12 @@ public partial class PolicyView : UserControl
         var loaded = _loaded;
         var loadedText = _loadedText;
 
+        // Правки на время сохранения закрыты: после него форма перечитывается с диска.
+        IsEnabled = false;
         SaveButton.IsEnabled = false;
         StatusText.Text = "Сохранение политики…";
         var result = await Task.Run(() => PolicyWriter.Save(path, edited, loaded.Version, loadedText));
+        IsEnabled = true;
         SaveButton.IsEnabled = true;
 
         if (result.Saved)
@@ -363,6 +366,7 @@ public partial class PolicyView : UserControl
             return;
         }
 
+        StatusText.Text = "Политика не сохранена.";
         if (result.Conflict)
         {
             if (MessageBox.Show(ConflictText(result, loaded.Version) + "\n\nПеречитать политику? Ваши правки будут потеряны.",
